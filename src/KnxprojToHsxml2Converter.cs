@@ -100,7 +100,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
         /// <summary>
         /// Executes the conversion of a .knxproj file to a .hsxml file.
         /// </summary>
-        /// <returns>Returns the error code that was encountered or No Error if it was successful.</returns>
+        /// <returns>Returns the error code that was encountered or Ok if it was successful.</returns>
         internal ErrorCode ExecuteConversionKnxprojToHsxml2()
         {
             // When the result file cannot be written nothing is done, and the initial error value
@@ -115,7 +115,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
 
                 // Extraction failures are recorded in _lastEncounteredError rather than thrown.
                 // Conversion is attempted only when none occurred.
-                if (_lastEncounteredError == ErrorCode.NoError)
+                if (_lastEncounteredError == ErrorCode.Ok)
                 {
                     string installationXmlPath = Path.Combine(Path.Combine(TempFolder, ProjectId), "0.xml");
                     if (InstallationCanBeFound(installationXmlPath))
@@ -154,7 +154,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
 
                 // Errors recorded during conversion do not stop the later steps, and the output
                 // file is still saved. The result file reports only the last error set.
-                if (_lastEncounteredError != ErrorCode.NoError)
+                if (_lastEncounteredError != ErrorCode.Ok)
                 {
                     WriteLog("An error has occurred, for more information, see the result file.");
                     XmlNode returnCodeNode = ResultDoc.SelectSingleNode("result/returnCode");
