@@ -108,7 +108,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
             if (ValidateResultFileCanBeWritten())
             {
                 ResultDoc = PrepareResultFile();
-                ProjectFileExists();
+                _lastEncounteredError = ProjectFileExists();
                 CreateTempFolder();
                 ExtractProjectContainer();
                 ExtractPasswordProtectedProject();
@@ -1191,8 +1191,8 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
                     addressAttribute.Value = CreateIndividualAddress(deviceInstance);
 
                     XmlAttribute descriptionAttribute = outputDoc.CreateAttribute("description");
-                    if (deviceInstance.Attributes["description"] != null)
-                        descriptionAttribute.Value = deviceInstance.Attributes["description"].Value;
+                    if (deviceInstance.Attributes["Description"] != null)
+                        descriptionAttribute.Value = deviceInstance.Attributes["Description"].Value;
 
                     // ProductRefId and Hardware2ProgramRefId are temporary attributes.
                     // PatchProductRelatedData and PatchHardwareRelatedData read them and then

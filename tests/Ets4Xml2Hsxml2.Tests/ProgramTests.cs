@@ -110,6 +110,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2.Tests
 
             const string actuator = "project/devices/dev[@addr='1.1.5']";
             Assert.Equal("Kitchen actuator", Value(hsxml, actuator + "/@name"));
+            Assert.Equal("Left cabinet", Value(hsxml, actuator + "/@description"));
             Assert.Equal("SA-4", Value(hsxml, actuator + "/@ordernumber"));
             Assert.Equal("Alpha Elektro", Value(hsxml, actuator + "/@manufacturer"));
             Assert.Equal("1", Value(hsxml, actuator + "/@manufacturer-id"));
@@ -167,6 +168,10 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2.Tests
             Assert.Equal(6, Program.Main(new[] { "convert", _knxproj, _hsxmlFile, _resultFile, "P-0002", "wrong" }));
             Assert.Equal("6", Value(Load(_resultFile), "result/returnCode/@errorCode"));
             Assert.False(File.Exists(_hsxmlFile));
+
+            string missing = Path.Combine(_folder, "missing.knxproj");
+            Assert.Equal(1, Program.Main(new[] { "convert", missing, _hsxmlFile, _resultFile, "P-0001" }));
+            Assert.Equal("1", Value(Load(_resultFile), "result/returnCode/@errorCode"));
         }
 
         [Fact]
