@@ -266,6 +266,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
          }
          catch (Exception)
          {
+            _lastEncounteredError = returnCode;
             AppendProjectInfoToResults(errorProjectInfo, returnCode);
          }
       }

@@ -97,8 +97,8 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
             catch (Exception) {
                 WriteLog("Temp folder could not be deleted on first try.");
                 try {
-                    GC.WaitForPendingFinalizers();
                     GC.Collect();
+                    GC.WaitForPendingFinalizers();
                     if (Directory.Exists(TempFolder)) {
                         Directory.Delete(TempFolder, true);
                     }

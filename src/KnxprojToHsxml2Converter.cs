@@ -110,46 +110,55 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
                 ResultDoc = PrepareResultFile();
                 _lastEncounteredError = ProjectFileExists();
                 CreateTempFolder();
-                ExtractProjectContainer();
-                ExtractPasswordProtectedProject();
-
-                // Extraction failures are recorded in _lastEncounteredError rather than thrown.
-                // Conversion is attempted only when none occurred.
-                if (_lastEncounteredError == ErrorCode.Ok)
+                // An exception in any step is reported as Unexpected, so the result file is still
+                // saved and the temp folder removed below.
+                try
                 {
-                    string installationXmlPath = Path.Combine(Path.Combine(TempFolder, ProjectId), "0.xml");
-                    if (InstallationCanBeFound(installationXmlPath))
+                    ExtractProjectContainer();
+                    ExtractPasswordProtectedProject();
+
+                    // Extraction failures are recorded in _lastEncounteredError rather than thrown.
+                    // Conversion is attempted only when none occurred.
+                    if (_lastEncounteredError == ErrorCode.Ok)
                     {
-                        XmlDocument groupAddressDocument = CreateGroupAddressDocument();
-                        CreateMapOfManufacturerNames();
-                        WriteLog("Starting to parse the installation file.");
-                        ParseInstallationFileAndAddDeviceInfoToOutputDocument(installationXmlPath, groupAddressDocument);
-                        WriteLog("Starting to collect information from manufacturer folder.");
-                        // Depends on the id lists that were filled while parsing the installation
-                        // file, and on the manufacturer map built by CreateMapOfManufacturerNames.
-                        // Reordering these calls leaves lookups empty or throws
-                        // KeyNotFoundException.
-                        ParseManufacturerFiles();
-                        // Group ranges must already be in ListOfGroupRanges with every parent
-                        // listed before its children. Each range is attached by looking up its
-                        // parent's "range" node, so a child listed first would not find its
-                        // parent.
-                        WriteGroupAddressesToOutput(groupAddressDocument);
-                        // Must run after WriteGroupAddressesToOutput and before
-                        // UpdateObjectLengthInGroupAddresses. This call fills
-                        // MapOfGroupAddressToObjectLength, which the next step reads, and that
-                        // step looks up "ga" nodes by "addr", which exist only once group
-                        // addresses have been written.
-                        PatchDevices(groupAddressDocument);
-                        UpdateObjectLengthInGroupAddresses(groupAddressDocument);
-                        WriteLog("Conversion finished, persisting the output file.");
-                        PersistOutputDocument(groupAddressDocument);
+                        string installationXmlPath = Path.Combine(Path.Combine(TempFolder, ProjectId), "0.xml");
+                        if (InstallationCanBeFound(installationXmlPath))
+                        {
+                            XmlDocument groupAddressDocument = CreateGroupAddressDocument();
+                            CreateMapOfManufacturerNames();
+                            WriteLog("Starting to parse the installation file.");
+                            ParseInstallationFileAndAddDeviceInfoToOutputDocument(installationXmlPath, groupAddressDocument);
+                            WriteLog("Starting to collect information from manufacturer folder.");
+                            // Depends on the id lists that were filled while parsing the installation
+                            // file, and on the manufacturer map built by CreateMapOfManufacturerNames.
+                            // Reordering these calls leaves lookups empty or throws
+                            // KeyNotFoundException.
+                            ParseManufacturerFiles();
+                            // Group ranges must already be in ListOfGroupRanges with every parent
+                            // listed before its children. Each range is attached by looking up its
+                            // parent's "range" node, so a child listed first would not find its
+                            // parent.
+                            WriteGroupAddressesToOutput(groupAddressDocument);
+                            // Must run after WriteGroupAddressesToOutput and before
+                            // UpdateObjectLengthInGroupAddresses. This call fills
+                            // MapOfGroupAddressToObjectLength, which the next step reads, and that
+                            // step looks up "ga" nodes by "addr", which exist only once group
+                            // addresses have been written.
+                            PatchDevices(groupAddressDocument);
+                            UpdateObjectLengthInGroupAddresses(groupAddressDocument);
+                            WriteLog("Conversion finished, persisting the output file.");
+                            PersistOutputDocument(groupAddressDocument);
+                        }
+                        else
+                        {
+                            WriteLog("the installation file is missing from the project.");
+                            _lastEncounteredError = ErrorCode.InstallationFileMissing;
+                        }
                     }
-                    else
-                    {
-                        WriteLog("the installation file is missing from the project.");
-                        _lastEncounteredError = ErrorCode.InstallationFileMissing;
-                    }
+                }
+                catch (Exception)
+                {
+                    _lastEncounteredError = ErrorCode.Unexpected;
                 }
 
                 // Errors recorded during conversion do not stop the later steps, and the output

@@ -30,11 +30,21 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2.Tests
                 zip.Save(protectedZip);
             }
 
+            // P-0003.zip holds a project.xml that is not well-formed.
+            string brokenZip = Path.Combine(_folder, "P-0003.zip");
+            using (var zip = new ZipFile())
+            {
+                zip.Password = "secret";
+                zip.AddEntry("project.xml", "<Project");
+                zip.Save(brokenZip);
+            }
+
             _knxproj = Path.Combine(_folder, "sample.knxproj");
             using (var zip = new ZipFile())
             {
                 zip.AddDirectory(Path.Combine(data, "Container"));
                 zip.AddFile(protectedZip, string.Empty);
+                zip.AddFile(brokenZip, string.Empty);
                 zip.Save(_knxproj);
             }
 
@@ -89,6 +99,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2.Tests
         [InlineData("P-0002", "wrong", 6, "The specified password for the project was incorrect.")]
         [InlineData("P-0001", "secret", 9, "The specified project is unexpectedly not protected by a password.")]
         [InlineData("P-0009", "secret", 7, "A project with the specified ID doesn't exist in the knxproj container.")]
+        [InlineData("P-0003", "secret", 15, "An unexpected error occured. For further use the log option.")]
         public void InfoReportsErrorBranches(string projectId, string password, int expected, string text)
         {
             Assert.Equal(expected, Program.Main(new[] { "info", _knxproj, _resultFile, projectId, password }));
