@@ -521,7 +521,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
 
             foreach (string comObjectId in ListOfComObjectRefIds)
             {
-                string appProgId = GetApplicatioinProgramIdFromComObjectId(comObjectId);
+                string appProgId = GetApplicationProgramIdFromComObjectId(comObjectId);
                 // An id that does not match the regex yields an empty program id. On leading ids
                 // that equals the initial value, so no document is loaded and the null branch
                 // records an error. LoadApplicationProgramDocument itself never returns null; for
@@ -933,7 +933,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
         /// </summary>
         private static readonly Regex SRegExApplicationProgram = new Regex("(?<programid>M-[0-9a-fA-F]{4}_A-[0-9a-fA-F]{4}-[0-9a-fA-F]{2}-[0-9a-fA-F]{4}(-O[0-9a-fA-F]{4})?)_O-(?<objectnr>[0-9]{1,5})_R-(?<refnr>[0-9]{1,5})", RegexOptions.Compiled | RegexOptions.Singleline);
 
-        private static string GetApplicatioinProgramIdFromComObjectId(string comObjectId)
+        private static string GetApplicationProgramIdFromComObjectId(string comObjectId)
         {
             string applicationProgramId = SRegExApplicationProgram.Match(comObjectId).Groups["programid"].Value;
             return applicationProgramId;
@@ -1049,8 +1049,8 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
                     range.Attributes.RemoveNamedItem("id");
             }
 
-            XmlNodeList adresses = document.SelectNodes("project/group-addresses//ga");
-            foreach (XmlNode address in adresses)
+            XmlNodeList addresses = document.SelectNodes("project/group-addresses//ga");
+            foreach (XmlNode address in addresses)
             {
                 if (address.Attributes["id"] != null)
                     address.Attributes.RemoveNamedItem("id");
@@ -1237,7 +1237,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
 
                     XmlNode comObjInstNode = outputDoc.CreateNode(XmlNodeType.Element, "communication-objects", "");
 
-                    foreach (XmlNode comObjInstanceRef in GetComobjectInstanceRefs(deviceInstance, namespaceManager))
+                    foreach (XmlNode comObjInstanceRef in GetComObjectInstanceRefs(deviceInstance, namespaceManager))
                     {
                         // Only com object instances with IsActive present and true are exported. A
                         // missing attribute counts as inactive. XmlConvert.ToBoolean accepts only
@@ -1352,7 +1352,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
             }
         }
 
-        private static XmlNodeList GetComobjectInstanceRefs(XmlNode device, XmlNamespaceManager manager)
+        private static XmlNodeList GetComObjectInstanceRefs(XmlNode device, XmlNamespaceManager manager)
         {
             XmlNodeList comObjectInst = device.SelectNodes("./knx:ComObjectInstanceRefs/knx:ComObjectInstanceRef", manager);
             return comObjectInst;
