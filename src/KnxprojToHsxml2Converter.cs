@@ -336,8 +336,8 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
             // exists.
             Hardware2Program hw2Prog = MapOfHw2ProgRefIdsToHw2ProgInfo[hw2ProgRefId];
 
-            var manIdAttrib = deviceNode.OwnerDocument.CreateAttribute("manufacturer");
-            manIdAttrib.Value = hw2Prog.ManufacturerName;
+            var manNameAttrib = deviceNode.OwnerDocument.CreateAttribute("manufacturer");
+            manNameAttrib.Value = hw2Prog.ManufacturerName;
 
             var manKnxAttrib = deviceNode.OwnerDocument.CreateAttribute("manufacturer-id");
             manKnxAttrib.Value = hw2Prog.ManufacturerKnxId.ToString();
@@ -351,7 +351,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
             var nameAttrib = deviceNode.OwnerDocument.CreateAttribute("appprg-name");
             nameAttrib.Value = hw2Prog.AppPrgName;
 
-            deviceNode.Attributes.Append(manIdAttrib);
+            deviceNode.Attributes.Append(manNameAttrib);
             deviceNode.Attributes.Append(manKnxAttrib);
 
             // Application program attributes are written only when the Hardware2Program references
@@ -550,23 +550,23 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
             // Dictionary.Add would throw.
             ListOfProductRefIds.Sort();
             ListOfHardware2ProgramRefIds.Sort();
-            Dictionary<string,List<string>> d2PsSortedByMf = CreateDictionaryOfHw2ProgToManufacturer(ListOfHardware2ProgramRefIds);
-            Dictionary<string, List<string>> p2PsSortedByMf = CreateDictionaryOfProductToManufacturer(ListOfProductRefIds);
+            Dictionary<string,List<string>> hw2ProgsByManufacturer = CreateDictionaryOfHw2ProgToManufacturer(ListOfHardware2ProgramRefIds);
+            Dictionary<string, List<string>> productsByManufacturer = CreateDictionaryOfProductToManufacturer(ListOfProductRefIds);
 
             // Only the number of manufacturers is compared. Equal counts are treated as matching
             // sets, and each manufacturer key is then used to index both dictionaries.
-            if (p2PsSortedByMf.Keys.Count != d2PsSortedByMf.Keys.Count)
+            if (productsByManufacturer.Keys.Count != hw2ProgsByManufacturer.Keys.Count)
             {
                 WriteLog("At least one device has Product and Hardware2Program differing manufacturers. This is not allowed. The project is defect.");
                 _lastEncounteredError = ErrorCode.Unexpected;
                 return;
             }
 
-            foreach (string manufacturer in p2PsSortedByMf.Keys)
+            foreach (string manufacturer in productsByManufacturer.Keys)
             {
                 XmlDocument hardwareDoc = LoadHardwareDocument(manufacturer);
 
-                List<string> productList =  p2PsSortedByMf[manufacturer];
+                List<string> productList =  productsByManufacturer[manufacturer];
 
                 if (productList != null)
                 {
@@ -576,7 +576,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
                     }
                 }
 
-                List<string> hw2ProgsList =  d2PsSortedByMf[manufacturer];
+                List<string> hw2ProgsList =  hw2ProgsByManufacturer[manufacturer];
 
                 if (hw2ProgsList != null)
                 {
@@ -650,7 +650,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
             // empty dictionary.
             string manuf = "";
             var list = new List<string>();
-            foreach (string hw2Prog in ListOfHardware2ProgramRefIds)
+            foreach (string hw2Prog in listOfHardware2ProgramRefIds)
             {
                 string manufKey = GetManufacturerRefIdFromHardware2Program(hw2Prog);
                 if (manuf != manufKey)
@@ -683,7 +683,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
 
             string manuf = "";
             var list = new List<string>();
-            foreach (string product in ListOfProductRefIds)
+            foreach (string product in listOfProductRefIds)
             {
                 string manufKey = GetManufacturerRefIdFromProductRefId(product);
                 if (manuf != manufKey)

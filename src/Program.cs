@@ -17,25 +17,25 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
         {
             // -log may stand anywhere on the line; the other arguments keep their order.
             bool extendedLog = args.Contains("-log");
-            string[] a = args.Where(arg => arg != "-log").ToArray();
-            string operation = a.Length > 0 ? a[0] : string.Empty;
+            string[] arguments = args.Where(arg => arg != "-log").ToArray();
+            string operation = arguments.Length > 0 ? arguments[0] : string.Empty;
             ErrorCode errorCode;
 
-            if (operation == "list" && a.Length == 3)
+            if (operation == "list" && arguments.Length == 3)
             {
-                errorCode = new ProjectInfoCollector(a[1], a[2], extendedLog).CollectProjectListAndWriteResultFile();
+                errorCode = new ProjectInfoCollector(arguments[1], arguments[2], extendedLog).CollectProjectListAndWriteResultFile();
             }
-            else if (operation == "info" && a.Length == 5)
+            else if (operation == "info" && arguments.Length == 5)
             {
-                errorCode = new ProjectInfoCollector(a[1], a[2], extendedLog).GetProjectInfoFromProtectedProject(a[3], a[4]);
+                errorCode = new ProjectInfoCollector(arguments[1], arguments[2], extendedLog).GetProjectInfoFromProtectedProject(arguments[3], arguments[4]);
             }
-            else if (operation == "convert" && a.Length == 5)
+            else if (operation == "convert" && arguments.Length == 5)
             {
-                errorCode = new KnxprojToHsxml2Converter(a[1], a[2], a[3], a[4], extendedLog).ExecuteConversionKnxprojToHsxml2();
+                errorCode = new KnxprojToHsxml2Converter(arguments[1], arguments[2], arguments[3], arguments[4], extendedLog).ExecuteConversionKnxprojToHsxml2();
             }
-            else if (operation == "convert" && a.Length == 6)
+            else if (operation == "convert" && arguments.Length == 6)
             {
-                errorCode = new KnxprojToHsxml2Converter(a[1], a[2], a[3], a[4], a[5], extendedLog).ExecuteConversionKnxprojToHsxml2();
+                errorCode = new KnxprojToHsxml2Converter(arguments[1], arguments[2], arguments[3], arguments[4], arguments[5], extendedLog).ExecuteConversionKnxprojToHsxml2();
             }
             else
             {
