@@ -57,8 +57,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
             }
 
             // The product is cast to ushort, so counts above 8191 bytes wrap silently.
-            var size = (ushort)(number * factor);
-            return size;
+            return (ushort)(number * factor);
         }
 
         /// <summary>

@@ -231,8 +231,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
         }
 
         protected void PrepareFileWithRootElement(string rootName) {
-            var doc = CreateXmlDocumentWithRootElement(rootName);
-            _resultDoc = doc;
+            _resultDoc = CreateXmlDocumentWithRootElement(rootName);
         }
 
         protected XmlDocument CreateXmlDocumentWithRootElement(string rootName) {

@@ -757,8 +757,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
 
             // Each manufacturer folder holds a single Hardware.xml shared by its products and
             // Hardware2Programs.
-            var documentString = string.Format("Hardware.xml");
-            string fullPath = Path.Combine(Path.Combine(TempFolder, manufacturerRefId), documentString);
+            string fullPath = Path.Combine(Path.Combine(TempFolder, manufacturerRefId), "Hardware.xml");
             var doc = new XmlDocument { XmlResolver = null };
             doc.Load(fullPath);
 
@@ -935,8 +934,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
 
         private static string GetApplicationProgramIdFromComObjectId(string comObjectId)
         {
-            string applicationProgramId = SRegExApplicationProgram.Match(comObjectId).Groups["programid"].Value;
-            return applicationProgramId;
+            return SRegExApplicationProgram.Match(comObjectId).Groups["programid"].Value;
         }
 
         private void PersistOutputDocument(XmlDocument outputDoc)
@@ -1335,8 +1333,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
                 }
             }
 
-            string result = string.Format("{0}.{1}.{2}", areaAddress, lineAddress, devAddress);
-            return result;
+            return string.Format("{0}.{1}.{2}", areaAddress, lineAddress, devAddress);
         }
 
         private static void AddLinkedGroupAddresses(GroupAddress groupAddress, Dictionary<GroupAddress, bool> groupAddresses)
@@ -1354,8 +1351,7 @@ namespace Selsatia.HomeServer.Ets4Xml2Hsxml2
 
         private static XmlNodeList GetComObjectInstanceRefs(XmlNode device, XmlNamespaceManager manager)
         {
-            XmlNodeList comObjectInst = device.SelectNodes("./knx:ComObjectInstanceRefs/knx:ComObjectInstanceRef", manager);
-            return comObjectInst;
+            return device.SelectNodes("./knx:ComObjectInstanceRefs/knx:ComObjectInstanceRef", manager);
         }
 
         private Dictionary<GroupAddress, bool> GetConnectorsFromComObjectInstanceRef(XmlNode comObjectInstanceRef, XmlNamespaceManager manager)
